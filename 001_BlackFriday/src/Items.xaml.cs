@@ -55,13 +55,9 @@ namespace BlackFriday
 
             if (NavigationContext.QueryString.ContainsKey("name"))
             {
-                var name = NavigationContext.QueryString["name"];
-                var appState = ViewModelLocator.Container.Get<AppState>();
-                var dataProvider = ViewModelLocator.Container.Get<IDataProvider>();
-                // A pinned tile passes only the stripped name, so stores are matched on the
-                // stripped form. FirstOrDefault returns null when nothing matches, and reading
-                // .Name on null then throws.
-                dataProvider.GetStores(stores => { appState.SelectedStoreOrCategory = stores.FirstOrDefault(x => _headerNameConverter(x.Name) == name).Name; });
+                // A pinned tile passes only the stripped name, so stores and categories are
+                // matched on the stripped form, and the match is selected and loaded.
+                _viewModel.PinnedStateRestore(NavigationContext.QueryString["name"], _headerNameConverter);
             }
         }
 

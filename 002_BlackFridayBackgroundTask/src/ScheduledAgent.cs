@@ -5,6 +5,7 @@ using System.Diagnostics;
 using BlackFriday.Core.Data;
 using BlackFriday.Core.Business.Entities;
 using System.Linq;
+using System.Threading;
 
 namespace BlackFriday.BackgroundTask
 {
@@ -80,18 +81,18 @@ namespace BlackFriday.BackgroundTask
                         return;
                     }
 
+                    var remaining = outdated.Count();
                     foreach (var store in outdated)
                     {
                         dataprovider.GetItems(store, items =>
                         {
+                            // Completion is reported once the items of every picked store have
+                            // arrived and been stored.
+                            if (Interlocked.Decrement(ref remaining) == 0)
+                            {
+                                AgentComplete(isIntensive);
+                            }
                         });
-
-                        // Completion is reported once the request for the last store has been
-                        // started, not when its items arrive.
-                        if (store == outdated.Last())
-                        {
-                            AgentComplete(isIntensive);
-                        }
                     }
                 });
             }

@@ -1,5 +1,4 @@
 using System;
-using Microsoft.Phone.Info;
 using Microsoft.Phone.Scheduler;
 
 namespace BlackFriday.Framework
@@ -17,6 +16,32 @@ namespace BlackFriday.Framework
             }
             catch (Exception)
             {
+            }
+        }
+
+        /// <summary>
+        /// Returns whether T is now scheduled. Each kind of task is scheduled under its own name,
+        /// since the phone refuses two actions with one name; it also refuses when the user has
+        /// turned background agents off.
+        /// </summary>
+        public bool Register<T>(string name, string description, bool enabled)
+            where T : ScheduledTask
+        {
+            var taskName = name + typeof(T).Name;
+            RemoveAgent(taskName);
+            if (!enabled)
+                return false;
+
+            try
+            {
+                var task = (T)Activator.CreateInstance(typeof(T), taskName);
+                task.Description = description;
+                ScheduledActionService.Add(task);
+                return true;
+            }
+            catch (InvalidOperationException)
+            {
+                return false;
             }
         }
     }

@@ -1,5 +1,6 @@
 namespace BlackFriday.ViewModels
 {
+	using System;
 	using System.Collections.ObjectModel;
 	using BlackFriday.Core.Entities;
 	using GalaSoft.MvvmLight;
@@ -28,5 +29,10 @@ namespace BlackFriday.ViewModels
 		/// When true, lists are meant to show only items marked as favourites.
 		/// </summary>
 		bool FilterToSavedItems { get; set; }
+
+		/// <summary>
+		/// Selects and loads the store or category whose converted name is the pinned tile's name.
+		/// </summary>
+		void PinnedStateRestore(string name, Func<string, string> headerNameConverter);
 	}
 }

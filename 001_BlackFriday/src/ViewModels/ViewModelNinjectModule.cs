@@ -47,7 +47,7 @@ namespace BlackFriday.ViewModels
 
 			// Error callback injected into consumers; it marshals to the UI thread because
 			// failures can be reported from background threads.
-			Bind<Action<Exception>>().ToConstant((e) =>
+			Bind<Action<Exception>>().ToConstant<Action<Exception>>((e) =>
 			{
 				Deployment.Current.Dispatcher.BeginInvoke(() =>
 				{

@@ -306,12 +306,12 @@ namespace BlackFriday.Core.Data
                                                   scrape,
                                                   stores =>
                                                       {
+                                                          stores = stores.ToList();
                                                           _sqlDbContext.Stores.DeleteAllOnSubmit(_sqlDbContext.Stores);
                                                           _sqlDbContext.Stores.InsertAllOnSubmit(stores);
                                                           _sqlDbContext.SubmitChanges();
-                                                          // ToList here parses the sequence again, so the
-                                                          // stores passed on are separate from the inserted
-                                                          // entities.
+                                                          // The stores are parsed once, so the stores passed
+                                                          // on are the inserted entities.
                                                           action(stores.ToList());
                                                       });
 
@@ -472,6 +472,20 @@ namespace BlackFriday.Core.Data
                 };
                 GetDataAsync(request);
             }
+        }
+
+        public List<Item> GetSavedItems()
+        {
+            return _sqlDbContext.Items.Where(x => x.IsFavorite).ToList();
+        }
+
+        public Type UrlReturns(string url)
+        {
+            if (_sqlDbContext.Stores.Any(x => x.Url == url))
+                return typeof(Store);
+            if (_sqlDbContext.Categories.Any(x => x.Url == url))
+                return typeof(Category);
+            return null;
         }
 
         public int GetStoreCount()

@@ -57,5 +57,10 @@ namespace BlackFriday.ViewModels.DesignTime
         /// designer.
         /// </summary>
         public bool FilterToSavedItems { get; set; }
+
+        public void PinnedStateRestore(string name, Func<string, string> headerNameConverter)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

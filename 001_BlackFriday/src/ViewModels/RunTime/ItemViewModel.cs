@@ -1,4 +1,4 @@
-using AlvaTro.Patterns.Phone.Phone.ViewModels;
+using ChiefSeven.Patterns.Phone.Phone.ViewModels;
 using BlackFriday.Core.Data;
 using GalaSoft.MvvmLight.Command;
 using System.Collections.Generic;
@@ -7,7 +7,7 @@ using BlackFriday.Core.Entities;
 using Microsoft.Phone.Marketplace;
 using BlackFriday.Core.Business.Entities;
 using System.Linq;
-using AlvaTro.Patterns.Collections;
+using ChiefSeven.Patterns.Collections;
 using System.Threading;
 using System;
 using System.Collections.ObjectModel;
@@ -124,7 +124,7 @@ namespace BlackFriday.ViewModels.RunTime
                 {
                     x.Name = "Buy BF to view all items";
                     x.Url = "http://social.zune.net";
-                    (x as Item).Store.Name = "AlvaTro Software";
+                    (x as Item).Store = new Store { Name = "AlvaTro Software" };
                     (x as Item).Price = "$0.99";
                 });
             }
@@ -229,11 +229,15 @@ namespace BlackFriday.ViewModels.RunTime
 
         public void PinnedStateRestore(string name, Func<string, string> headerNameConverter)
         {
-            // GetData is rerun only when a store or category matches the pinned name.
-            Action<object> restartPage = (x) =>
+            // GetData is rerun, with the match as the selection, only when a store or category
+            // matches the pinned name.
+            Action<IResult> restartPage = (x) =>
             {
                 if (x != null)
+                {
+                    _appState.SelectedStoreOrCategory = x.Name;
                     this.GetData();
+                }
             };
 
             _dataProvider.GetStores((stores) =>

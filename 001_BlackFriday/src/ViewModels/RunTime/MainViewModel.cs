@@ -7,7 +7,6 @@ using System.Windows;
 using BlackFriday.Core.Data;
 using ChiefSeven.Patterns.Collections;
 using GalaSoft.MvvmLight.Command;
-using Microsoft.Phone.Controls;
 using Microsoft.Phone.Tasks;
 using Microsoft.Phone.Marketplace;
 using BlackFriday.Framework;
