@@ -146,10 +146,11 @@ namespace BlackFridaySite
             var terms = (query["q"] ?? string.Empty).Split('+', ' ')
                 .Where(x => x.Length > 0 && !x.StartsWith("site:"))
                 .ToList();
-            var pages = _data.Elements("store").Select(x => new { Url = Url("ads", x), Title = Name(x) + " Black Friday Ad", Text = x.Value + " " + Name(x) })
-                .Concat(_data.Elements("category").Select(x => new { Url = Url("category", x), Title = Name(x) + " Black Friday Deals", Text = string.Join(" ", Items(x).Select(i => i.Value)) + " " + Name(x) }))
-                .Concat(_data.Elements("store").Elements("item").Select(x => new { Url = DealUrl(x), Title = x.Value + " at " + Name(x.Parent), Text = x.Value + " " + Name(x.Parent) }))
-                .Where(x => terms.Count > 0 && terms.All(t => x.Text.IndexOf(t, StringComparison.OrdinalIgnoreCase) >= 0))
+            // A page's text is its heading and the names of the deals on it.
+            var pages = _data.Elements("store").Select(x => new { Url = Url("ads", x), Title = Name(x) + " Black Friday Ad", Text = string.Join(" ", x.Elements("item").Select(i => i.Value)) })
+                .Concat(_data.Elements("category").Select(x => new { Url = Url("category", x), Title = Name(x) + " Black Friday Deals", Text = string.Join(" ", Items(x).Select(i => i.Value)) }))
+                .Concat(_data.Elements("store").Elements("item").Select(x => new { Url = DealUrl(x), Title = x.Value + " at " + Name(x.Parent), Text = string.Empty }))
+                .Where(x => terms.Count > 0 && terms.All(t => (x.Title + " " + x.Text).IndexOf(t, StringComparison.OrdinalIgnoreCase) >= 0))
                 .ToList();
             int start;
             int.TryParse(query["start"], out start);
