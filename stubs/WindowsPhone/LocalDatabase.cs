@@ -163,7 +163,8 @@ namespace System.Data.Linq
         }
 
         /// <summary>
-        /// Points each association at the rows that its keys name.
+        /// Points each association at the rows that its keys name; a reference that is already
+        /// set is kept, as a loaded one is.
         /// </summary>
         private void Associate()
         {
@@ -184,7 +185,7 @@ namespace System.Data.Linq
                         var matches = byKey[thisKey.GetValue(row)];
                         if (property.PropertyType.IsGenericType)
                             ((IEntitySet)property.GetValue(row)).Load(matches);
-                        else
+                        else if (property.GetValue(row) == null)
                             property.SetValue(row, matches.FirstOrDefault());
                     }
                 }
