@@ -165,10 +165,15 @@ namespace BlackFriday.Tests
         [Fact]
         public void OpenInBrowser_opens_the_link_and_a_trial_placeholders_link_opens_the_Marketplace()
         {
-            _kernel.Get<IMainViewModel>().OpenInBrowser.Execute("http://www.blackfriday.info/news/1/");
-            _kernel.Get<IMainViewModel>().OpenInBrowser.Execute("http://social.zune.net");
-            _kernel.Get<IItemViewModel>().OpenInBrowser.Execute("http://www.blackfriday.info/deal/101/");
-            _kernel.Get<IItemViewModel>().OpenInBrowser.Execute("http://social.zune.net");
+            Store("Best Buy");
+            _kernel.Get<AppState>().SelectedStoreOrCategory = "Best Buy";
+            var page = Shown(_kernel.Get<IItemViewModel>());
+            var main = _kernel.Get<IMainViewModel>();
+
+            main.OpenInBrowser.Execute("http://www.blackfriday.info/news/1/");
+            main.OpenInBrowser.Execute("http://social.zune.net");
+            page.OpenInBrowser.Execute("http://www.blackfriday.info/deal/101/");
+            page.OpenInBrowser.Execute(page.Items[1].Url);
 
             Assert.Contains("The web browser opens http://www.blackfriday.info/news/1/", Output);
             Assert.Contains("The web browser opens http://www.blackfriday.info/deal/101/", Output);
