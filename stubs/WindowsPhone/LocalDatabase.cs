@@ -119,9 +119,10 @@ namespace System.Data.Linq
         /// </summary>
         private void Read()
         {
-            if (!File.Exists(_path) || File.GetLastWriteTimeUtc(_path) == _readAt)
+            var writtenAt = File.GetLastWriteTimeUtc(_path);
+            if (!File.Exists(_path) || writtenAt == _readAt)
                 return;
-            _readAt = File.GetLastWriteTimeUtc(_path);
+            _readAt = writtenAt;
             var file = XElement.Load(_path);
             foreach (var type in _tables.Keys.ToList())
             {

@@ -29,17 +29,11 @@ namespace BlackFriday.Tests
             (kernel ?? _kernel).Rebind<LicenseInformation>().ToConstant(new LicenseInformation(false));
         }
 
-        private T Get<T>(Func<IDataProvider, Action<IEnumerable<T>>, object> load, string name)
-            where T : IResult
-        {
-            var provider = _kernel.Get<IDataProvider>();
-            return Await<IEnumerable<T>>(x => load(provider, x)).Single(x => x.Name == name);
-        }
-
         private Store Store(string name)
         {
-            var store = Get<Store>((provider, x) => { provider.GetStores(x); return null; }, name);
-            Await<IEnumerable<BlackFriday.Core.Entities.Item>>(x => _kernel.Get<IDataProvider>().GetItems(store, x));
+            var provider = _kernel.Get<IDataProvider>();
+            var store = Await<IEnumerable<Store>>(provider.GetStores).Single(x => x.Name == name);
+            Await<IEnumerable<BlackFriday.Core.Entities.Item>>(x => provider.GetItems(store, x));
             return store;
         }
 
@@ -112,7 +106,7 @@ namespace BlackFriday.Tests
         public void Viewing_a_category_shows_its_items_with_their_stores()
         {
             Paid();
-            _kernel.Get<IMainViewModel>().ViewCategoryItems.Execute(Get<Category>((provider, x) => { provider.GetCategories(x); return null; }, "Toys"));
+            _kernel.Get<IMainViewModel>().ViewCategoryItems.Execute(Await<IEnumerable<Category>>(_kernel.Get<IDataProvider>().GetCategories).Single(x => x.Name == "Toys"));
             var page = Shown(_kernel.Get<IItemViewModel>());
 
             Assert.False(page.IsStore);
