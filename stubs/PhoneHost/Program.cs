@@ -5,12 +5,14 @@
 // screens' controls make. "PhoneHost agent NAME" runs the scheduled task NAME's agent, as the
 // phone does, in a process of its own.
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Windows;
 using BlackFriday.BackgroundTask;
+using BlackFriday.Core.Business.Entities;
 using BlackFriday.Core.Entities;
 using BlackFriday.ViewModels;
 using ChiefSeven.Patterns.Phone.Phone.Events;
@@ -26,6 +28,12 @@ namespace PhoneHost
         private static ViewModelLocator _locator;
         private static IMainViewModel _main;
         private static IItemViewModel _items;
+
+        // What each list showed last: a tap acts on the item that the list shows, as on the phone.
+        private static IList<NewsItem> _shownNews;
+        private static IList<Store> _shownStores;
+        private static IList<Category> _shownCategories;
+        private static IList<Item> _shownItems;
 
         public static int Main(string[] args)
         {
@@ -79,6 +87,7 @@ namespace PhoneHost
         private static void OpenItems()
         {
             _items = _locator.ItemViewModel;
+            _shownItems = null;
             var items = _items;
             ((INotifyPropertyChanged)items).PropertyChanged += (sender, e) => { if (items == _items) ShowWhenDrawn(items, e.PropertyName); };
             // As Items.xaml.cs does when the page is shown.
@@ -96,22 +105,22 @@ namespace PhoneHost
                 switch (verb)
                 {
                     case "news":
-                        _main.OpenInBrowser.Execute(_main.NewsItems[number - 1].Url);
+                        _main.OpenInBrowser.Execute(_shownNews[number - 1].Url);
                         break;
                     case "store":
-                        _main.ViewStoreItems.Execute(_main.Stores[number - 1]);
+                        _main.ViewStoreItems.Execute(_shownStores[number - 1]);
                         break;
                     case "category":
-                        _main.ViewCategoryItems.Execute(_main.Categories[number - 1]);
+                        _main.ViewCategoryItems.Execute(_shownCategories[number - 1]);
                         break;
                     case "search":
                         _main.Search.Execute(text);
                         break;
                     case "deal":
-                        _items.OpenInBrowser.Execute(_items.Items[number - 1].Url);
+                        _items.OpenInBrowser.Execute(_shownItems[number - 1].Url);
                         break;
                     case "favourite":
-                        var item = _items.Items[number - 1];
+                        var item = _shownItems[number - 1];
                         item.IsFavorite = !item.IsFavorite;
                         _items.AddToFavorites.Execute(item);
                         Show(_items, "Items");
@@ -124,6 +133,7 @@ namespace PhoneHost
                         break;
                     case "back":
                         _items = null;
+                        _shownItems = null;
                         // As MainPage.xaml.cs does when the page is shown again.
                         _main.FilterToSavedItems = _main.FilterToSavedItems;
                         break;
@@ -160,13 +170,13 @@ namespace PhoneHost
                     Console.WriteLine("loading...");
             }
             else if (main != null && property == "NewsItems" && main.NewsItems != null)
-                Print("news", main.NewsItems.Select(x => x.Name + " (" + x.When + ")\n     " + x.ShortDescription));
+                Print("news", (_shownNews = main.NewsItems.ToList()).Select(x => x.Name + " (" + x.When + ")\n     " + x.ShortDescription));
             else if (main != null && property == "Stores" && main.Stores != null)
-                Print("stores " + main.StoreCountText, main.Stores.Select(x => x.Name));
+                Print("stores " + main.StoreCountText, (_shownStores = main.Stores.ToList()).Select(x => x.Name));
             else if (main != null && property == "Categories" && main.Categories != null)
-                Print("categories", main.Categories.Select(x => x.Name));
+                Print("categories", (_shownCategories = main.Categories.ToList()).Select(x => x.Name));
             else if (items != null && property == "Items")
-                Print(items.Header + (items.FilterToSavedItems ? " (saved)" : string.Empty), items.Items.Select(Describe));
+                Print(items.Header + (items.FilterToSavedItems ? " (saved)" : string.Empty), (_shownItems = items.Items.ToList()).Select(Describe));
             else if (items != null && property == "ItemsByPrice")
                 Print(items.Header + " by price", items.ItemsByPrice.Select(Describe));
             else if (items != null && property == "ItemsByStore")
@@ -178,7 +188,7 @@ namespace PhoneHost
             return (item.IsFavorite ? "[x] " : "[ ] ") + item.Name + " | " + item.Price + " | " + (item.Store != null ? item.Store.Name : string.Empty);
         }
 
-        private static void Print(string title, System.Collections.Generic.IEnumerable<string> lines)
+        private static void Print(string title, IEnumerable<string> lines)
         {
             Console.WriteLine("== " + title);
             var number = 0;
