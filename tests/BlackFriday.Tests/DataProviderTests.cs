@@ -21,16 +21,6 @@ namespace BlackFriday.Tests
             return new DataProvider(e => { lock (_errors) _errors.Add(e); });
         }
 
-        private static Store GetStore(DataProvider provider, string name)
-        {
-            return Await<IEnumerable<Store>>(provider.GetStores).Single(x => x.Name == name);
-        }
-
-        private static List<Item> GetItems(DataProvider provider, Store store)
-        {
-            return Await<IEnumerable<Item>>(x => provider.GetItems(store, x)).ToList();
-        }
-
         [Fact]
         public void News_come_from_the_feed_without_tags_and_long_ones_are_cut_short()
         {

@@ -1,8 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
+using BlackFriday.Core.Business.Entities;
+using BlackFriday.Core.Data;
+using BlackFriday.Core.Entities;
 using BlackFridaySite;
 using GalaSoft.MvvmLight.Messaging;
 using PhoneStandIn;
@@ -64,6 +69,16 @@ namespace BlackFriday.Tests
             start(x => answer.TrySetResult(x));
             Assert.True(answer.Task.Wait(TimeSpan.FromSeconds(10)), "no answer came");
             return answer.Task.Result;
+        }
+
+        protected static Store GetStore(IDataProvider provider, string name)
+        {
+            return Await<IEnumerable<Store>>(provider.GetStores).Single(x => x.Name == name);
+        }
+
+        protected static List<Item> GetItems(IDataProvider provider, Store store)
+        {
+            return Await<IEnumerable<Item>>(x => provider.GetItems(store, x)).ToList();
         }
 
         protected static void WaitUntil(Func<bool> condition)

@@ -32,8 +32,8 @@ namespace BlackFriday.Tests
         private Store Store(string name)
         {
             var provider = _kernel.Get<IDataProvider>();
-            var store = Await<IEnumerable<Store>>(provider.GetStores).Single(x => x.Name == name);
-            Await<IEnumerable<BlackFriday.Core.Entities.Item>>(x => provider.GetItems(store, x));
+            var store = GetStore(provider, name);
+            GetItems(provider, store);
             return store;
         }
 
