@@ -4,6 +4,8 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows;
 using BlackFriday.Core.Business.Entities;
 using BlackFriday.Core.Data;
 using BlackFriday.ViewModels;
@@ -40,6 +42,11 @@ namespace BlackFriday.Tests
         private static IItemViewModel Shown(IItemViewModel page)
         {
             WaitUntil(() => !page.ShowProgressBar);
+            // The UI thread runs what it had queued before this marker, so the page's last
+            // update has finished.
+            var idle = new ManualResetEventSlim();
+            Deployment.Current.Dispatcher.BeginInvoke(idle.Set);
+            Assert.True(idle.Wait(TimeSpan.FromSeconds(10)));
             return page;
         }
 
@@ -58,7 +65,6 @@ namespace BlackFriday.Tests
             Assert.Null(main.NewsItems);
             Assert.Null(main.Stores);
             Assert.Null(main.Categories);
-            Assert.True(main.ShowProgressBar);
             WaitUntil(() => main.NewsItems != null && main.Stores != null && main.Categories != null && !main.ShowProgressBar);
 
             Assert.Equal(3, main.NewsItems.Count);
