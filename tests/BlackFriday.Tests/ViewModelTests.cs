@@ -62,16 +62,17 @@ namespace BlackFriday.Tests
             var changed = new List<string>();
             ((INotifyPropertyChanged)main).PropertyChanged += (sender, e) => { lock (changed) changed.Add(e.PropertyName); };
 
-            Assert.Null(main.NewsItems);
-            Assert.Null(main.Stores);
-            Assert.Null(main.Categories);
-            WaitUntil(() => main.NewsItems != null && main.Stores != null && main.Categories != null && !main.ShowProgressBar);
+            // As the hub's bindings do: the first reads start the fetches, and each list is read
+            // again once its change is raised.
+            var firstReads = new object[] { main.NewsItems, main.Stores, main.Categories };
+            var raised = new[] { "NewsItems", "Stores", "StoreCountText", "Categories", "ShowProgressBar" };
+            WaitUntil(() => { lock (changed) return raised.All(changed.Contains); });
 
+            Assert.False(main.ShowProgressBar);
             Assert.Equal(3, main.NewsItems.Count);
             Assert.Equal(new[] { "Best Buy", "JCPenney", "Kohls", "Macys", "Sears", "Staples", "Target", "Toys R Us", "Walmart" }, main.Stores.Select(x => x.Name));
             Assert.Equal("9 of 9", main.StoreCountText);
             Assert.Equal(4, main.Categories.Count);
-            Assert.Subset(new HashSet<string>(changed), new HashSet<string> { "NewsItems", "Stores", "StoreCountText", "Categories", "ShowProgressBar" });
         }
 
         [Fact]
@@ -80,10 +81,12 @@ namespace BlackFriday.Tests
             Store("Target").Items.First().IsFavorite = true;
             _kernel.Get<IDataProvider>().SaveChanges();
             var main = _kernel.Get<IMainViewModel>();
+            var counted = new ManualResetEventSlim();
+            ((INotifyPropertyChanged)main).PropertyChanged += (sender, e) => { if (e.PropertyName == "StoreCountText") counted.Set(); };
 
             main.FilterToSavedItems = true;
-            Assert.Null(main.Stores);
-            WaitUntil(() => main.Stores != null);
+            var firstRead = main.Stores;
+            Assert.True(counted.Wait(TimeSpan.FromSeconds(10)));
 
             Assert.Equal(new[] { "Target" }, main.Stores.Select(x => x.Name));
             Assert.Equal("1 of 9", main.StoreCountText);
