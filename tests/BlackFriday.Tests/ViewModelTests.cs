@@ -50,6 +50,16 @@ namespace BlackFriday.Tests
             return page;
         }
 
+        /// <summary>
+        /// Becomes true once the view model has raised a change of every one of the names.
+        /// </summary>
+        private static Func<bool> Raised(object viewModel, params string[] names)
+        {
+            var changed = new List<string>();
+            ((INotifyPropertyChanged)viewModel).PropertyChanged += (sender, e) => { lock (changed) changed.Add(e.PropertyName); };
+            return () => { lock (changed) return names.All(changed.Contains); };
+        }
+
         private static IEnumerable<string> Names(IEnumerable<BlackFriday.Core.Entities.Item> items)
         {
             return items.Select(x => x.Name.Trim());
@@ -59,14 +69,12 @@ namespace BlackFriday.Tests
         public void The_hub_loads_news_stores_and_categories()
         {
             var main = _kernel.Get<IMainViewModel>();
-            var changed = new List<string>();
-            ((INotifyPropertyChanged)main).PropertyChanged += (sender, e) => { lock (changed) changed.Add(e.PropertyName); };
+            var loaded = Raised(main, "NewsItems", "Stores", "StoreCountText", "Categories", "ShowProgressBar");
 
             // As the hub's bindings do: the first reads start the fetches, and each list is read
             // again once its change is raised.
             var firstReads = new object[] { main.NewsItems, main.Stores, main.Categories };
-            var raised = new[] { "NewsItems", "Stores", "StoreCountText", "Categories", "ShowProgressBar" };
-            WaitUntil(() => { lock (changed) return raised.All(changed.Contains); });
+            WaitUntil(loaded);
 
             Assert.False(main.ShowProgressBar);
             Assert.Equal(3, main.NewsItems.Count);
@@ -81,12 +89,11 @@ namespace BlackFriday.Tests
             Store("Target").Items.First().IsFavorite = true;
             _kernel.Get<IDataProvider>().SaveChanges();
             var main = _kernel.Get<IMainViewModel>();
-            var counted = new ManualResetEventSlim();
-            ((INotifyPropertyChanged)main).PropertyChanged += (sender, e) => { if (e.PropertyName == "StoreCountText") counted.Set(); };
+            var counted = Raised(main, "StoreCountText");
 
             main.FilterToSavedItems = true;
             var firstRead = main.Stores;
-            Assert.True(counted.Wait(TimeSpan.FromSeconds(10)));
+            WaitUntil(counted);
 
             Assert.Equal(new[] { "Target" }, main.Stores.Select(x => x.Name));
             Assert.Equal("1 of 9", main.StoreCountText);
