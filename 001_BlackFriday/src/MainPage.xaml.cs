@@ -17,7 +17,10 @@ namespace BlackFriday
             if (!NetworkInterface.GetIsNetworkAvailable())
             {
                 System.Windows.MessageBox.Show("This application requires an internet connection.  Good bye.");
-                NavigationService.GoBack();
+                // The constructor has no NavigationService yet and the first page has no back
+                // entry; the user's Back on the first page then ends the app cleanly.
+                if (NavigationService != null && NavigationService.CanGoBack)
+                    NavigationService.GoBack();
             }
 
             InitializeComponent();

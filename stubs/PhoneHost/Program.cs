@@ -181,6 +181,8 @@ namespace PhoneHost
                 Print(items.Header + " by price", items.ItemsByPrice.Select(Describe));
             else if (items != null && property == "ItemsByStore")
                 Print(items.Header + " by store", items.ItemsByStore.Select(Describe));
+            else if (items != null && property == "ImageSource" && items.IsStore)
+                Console.WriteLine("image: " + items.ImageSource);
         }
 
         private static string Describe(Item item)

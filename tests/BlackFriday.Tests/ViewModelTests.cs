@@ -268,14 +268,18 @@ namespace BlackFriday.Tests
             Func<string, string> headerNameConverter = header => new Regex(@"\W").Replace(header, string.Empty);
 
             var store = _kernel.Get<IItemViewModel>();
+            // The page is bound before the restore's lookups end, so it learns of their changes.
+            var redrawn = Raised(store, "Header", "IsStore", "ImageSource");
             store.PinnedStateRestore("ToysRUs", headerNameConverter);
             WaitUntil(() => Names(store.Items).SequenceEqual(new[] { "Board Game", "Remote Control Car" }));
+            WaitUntil(redrawn);
             var category = _kernel.Get<IItemViewModel>();
             category.PinnedStateRestore("Home", headerNameConverter);
             WaitUntil(() => Names(category.Items).SequenceEqual(new[] { "Bedding Set", "Slow Cooker", "Tool Chest", "Towel Set" }));
 
             Assert.True(store.IsStore);
             Assert.Equal("Toys R Us", store.Header);
+            Assert.Equal("http://www.blackfriday.info/images/toys-r-us.png", store.ImageSource);
             Assert.False(category.IsStore);
             Assert.Equal("Home", category.Header);
         }

@@ -185,6 +185,11 @@ namespace BlackFriday.ViewModels.RunTime
                 // Masking runs after filtering and sorting. With items A, B and C, only A keeps
                 // its real data.
                 ApplyTrial<Item>(Items);
+                // The lookups may end after the page has bound these, as a pinned tile's restore
+                // does, so their changes are raised here, on the UI thread.
+                RaisePropertyChanged("Header");
+                RaisePropertyChanged("IsStore");
+                RaisePropertyChanged("ImageSource");
                 ShowProgressBar = false;
             });
         }

@@ -48,14 +48,14 @@ namespace BlackFriday.ViewModels.RunTime
             });
 
             // Fetches the next page of the current query and appends its results to the visible
-            // list. The can-execute check stops at the last page key.
+            // list. The can-execute check is false before any results and at the last page key.
             MoreSearchResults = new RelayCommand(() => _dataProvider.Search(SearchResults.Query, SearchResults.Pages[SearchResults.CurrentPage + 1], (results) =>
                 Deployment.Current.Dispatcher.BeginInvoke(() =>
                 {
                     SearchResults = results;
                     foreach (var result in results.Results)
                         SearchResultsForUi.Add(result);
-                })), () => SearchResults.CurrentPage < SearchResults.Pages.Last().Key);
+                })), () => SearchResults != null && SearchResults.CurrentPage < SearchResults.Pages.Last().Key);
 
             OpenInBrowser = new RelayCommand<string>(url =>
             {
@@ -217,7 +217,7 @@ namespace BlackFriday.ViewModels.RunTime
         {
             get
             {
-                return Search.CanExecute(null) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+                return MoreSearchResults.CanExecute(null) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
             }
         }
 
