@@ -138,12 +138,12 @@ namespace BlackFridaySite
         }
 
         /// <summary>
-        /// The web search: the site's pages whose text holds every term of q (terms joined by '+',
-        /// then "site:blackfriday.info"), a page of 8 from start.
+        /// The web search: the site's pages whose text holds every word of q (words separated by
+        /// spaces, among them "site:blackfriday.info"), a page of 8 from start.
         /// </summary>
         private string Search(System.Collections.Specialized.NameValueCollection query)
         {
-            var terms = (query["q"] ?? string.Empty).Split('+', ' ')
+            var terms = (query["q"] ?? string.Empty).Split(' ')
                 .Where(x => x.Length > 0 && !x.StartsWith("site:"))
                 .ToList();
             // A page's text is its heading and the names of the deals on it.

@@ -119,8 +119,9 @@ namespace BlackFriday.Core.Data
                 else
                     action(items);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                _exceptionAction(e);
             }
         }
 
@@ -138,9 +139,9 @@ namespace BlackFriday.Core.Data
             // Runs of whitespace collapse to one space before splitting. A leading or trailing
             // space still produces an empty term.
             var terms = Regex.Replace(query, @"\s{2,}", " ").Split(' ');
-            // Each term is followed by "+" characters, which UrlEncode then escapes to "%2B". For
-            // example, "tv deal" yields "tv+tv+deal++" before encoding.
-            var queryString = System.Net.HttpUtility.UrlEncode(terms.Select(x => x + "+").Aggregate((s, n) => s + n + "+"));
+            // Each term is encoded, then followed by "+" characters, which the search reads as
+            // spaces. For example, "tv deal" yields "tv+deal++".
+            var queryString = terms.Select(x => System.Net.HttpUtility.UrlEncode(x) + "+").Aggregate((s, n) => s + n + "+");
             var formattedUrl = string.Format(url, queryString, start ?? 0);
             var request = new AsyncRequest<SearchResult>
                               {
