@@ -52,9 +52,9 @@ namespace BlackFriday
 
         private void Button_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            var x = new WebBrowserTask();
-            x.URL = "http://www.blackfriday.info";
-            x.Show();
+            var webBrowserTask = new WebBrowserTask();
+            webBrowserTask.URL = "http://www.blackfriday.info";
+            webBrowserTask.Show();
         }
 
         private void cartButton_Click(object sender, EventArgs e)
@@ -81,9 +81,9 @@ namespace BlackFriday
 
             // ApplicationBar buttons are reached by index, so the filter button must stay first in
             // the XAML.
-            var appBar = ApplicationBar.Buttons[0] as ApplicationBarIconButton;
-            appBar.IconUri = new Uri(imageUri, UriKind.Relative);
-            appBar.Text = text;
+            var cartButton = ApplicationBar.Buttons[0] as ApplicationBarIconButton;
+            cartButton.IconUri = new Uri(imageUri, UriKind.Relative);
+            cartButton.Text = text;
         }
 
         private void settingsMenuItem_Click(object sender, EventArgs e)

@@ -337,13 +337,13 @@ namespace BlackFriday.Core.Data
         /// Entity forms are listed before the bare characters they contain. For example "&amp;amp;"
         /// must be removed before "&amp;" would leave "amp;" behind.
         /// </summary>
-        static string[] _stringsToSrub = { "<", "&lt;", ">", "&gt;", "\"", "&quot;", "'", "&apos;", "&amp;", "&" };
+        static string[] _stringsToScrub = { "<", "&lt;", ">", "&gt;", "\"", "&quot;", "'", "&apos;", "&amp;", "&" };
 
         /// <summary>
         /// Each string is removed in array order. Example: "Tom &amp;amp; Jerry's" becomes "Tom
         /// Jerrys".
         /// </summary>
-        static Func<string, string> ScrubString = s => _stringsToSrub.Aggregate(s, (seed, add) => seed.Replace(add, string.Empty));
+        static Func<string, string> ScrubString = s => _stringsToScrub.Aggregate(s, (seed, add) => seed.Replace(add, string.Empty));
 
 
         static Func<List<Item>, Item, bool> ItemIsSaved = (savedItems, item) => savedItems != null && savedItems.Any(x => ItemsMatch(x, item));

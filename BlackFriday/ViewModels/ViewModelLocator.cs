@@ -23,11 +23,11 @@ namespace BlackFriday.ViewModels
 				_storage = new PersistentDataStorage();
 			}
 
-			Messenger.Default.Register<NotificationMessage<AppEvents>>(this, action =>
+			Messenger.Default.Register<NotificationMessage<AppEvents>>(this, message =>
 			{
 				// Saves the singleton AppState on close and on suspend. In the designer _storage
 				// is null, so this depends on these messages never arriving there.
-				if (action.Content == AppEvents.Closing || action.Content == AppEvents.Deactivating)
+				if (message.Content == AppEvents.Closing || message.Content == AppEvents.Deactivating)
 				{
 					this._storage.Backup(Container.Get<AppState>(), null);
 				}

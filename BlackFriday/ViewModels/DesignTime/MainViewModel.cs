@@ -40,14 +40,14 @@ namespace BlackFriday.ViewModels.DesignTime
 		{
 			get
 			{
-				var viewModel = new ObservableCollection<NewsItem>();
-				viewModel.Add(new NewsItem { Name = "News item 1", Description = "This is the description of the news." });
-				viewModel.Add(new NewsItem { Name = "News item 2", Description = "This is the description of the news." });
-				viewModel.Add(new NewsItem { Name = "News item 3", Description = "This is the description of the news." });
-				viewModel.Add(new NewsItem { Name = "News item 4", Description = "This is the description of the news." });
-				viewModel.Add(new NewsItem { Name = "News item 5", Description = "This is the description of the news." });
+				var newsItems = new ObservableCollection<NewsItem>();
+				newsItems.Add(new NewsItem { Name = "News item 1", Description = "This is the description of the news." });
+				newsItems.Add(new NewsItem { Name = "News item 2", Description = "This is the description of the news." });
+				newsItems.Add(new NewsItem { Name = "News item 3", Description = "This is the description of the news." });
+				newsItems.Add(new NewsItem { Name = "News item 4", Description = "This is the description of the news." });
+				newsItems.Add(new NewsItem { Name = "News item 5", Description = "This is the description of the news." });
 
-				return viewModel;
+				return newsItems;
 			}
 
 			set
@@ -62,15 +62,15 @@ namespace BlackFriday.ViewModels.DesignTime
 		{
 			get
 			{
-				var viewModel = new ObservableCollection<Category>();
-				viewModel.Add(new Category { Name = "Category 1", Url = "www.Google.com" });
-				viewModel.Add(new Category { Name = "Category 2", Url = "www.Google.com" });
-				viewModel.Add(new Category { Name = "Category 3", Url = "www.Google.com" });
-				viewModel.Add(new Category { Name = "Category 4", Url = "www.Google.com" });
-				viewModel.Add(new Category { Name = "Category 5", Url = "www.Google.com" });
-				viewModel.Add(new Category { Name = "Category 6", Url = "www.Google.com" });
+				var categories = new ObservableCollection<Category>();
+				categories.Add(new Category { Name = "Category 1", Url = "www.Google.com" });
+				categories.Add(new Category { Name = "Category 2", Url = "www.Google.com" });
+				categories.Add(new Category { Name = "Category 3", Url = "www.Google.com" });
+				categories.Add(new Category { Name = "Category 4", Url = "www.Google.com" });
+				categories.Add(new Category { Name = "Category 5", Url = "www.Google.com" });
+				categories.Add(new Category { Name = "Category 6", Url = "www.Google.com" });
 
-				return viewModel;
+				return categories;
 			}
 
 			set
@@ -82,15 +82,15 @@ namespace BlackFriday.ViewModels.DesignTime
 		{
 			get
 			{
-				var viewModel = new ObservableCollection<Store>();
-				viewModel.Add(new Store { Name = "Store 1", Url = "www.Store.com" });
-				viewModel.Add(new Store { Name = "Store 2", Url = "www.Store.com" });
-				viewModel.Add(new Store { Name = "Store 3", Url = "www.Store.com" });
-				viewModel.Add(new Store { Name = "Store 4", Url = "www.Store.com" });
-				viewModel.Add(new Store { Name = "Store 5", Url = "www.Store.com" });
-				viewModel.Add(new Store { Name = "Store 6", Url = "www.Store.com" });
+				var stores = new ObservableCollection<Store>();
+				stores.Add(new Store { Name = "Store 1", Url = "www.Store.com" });
+				stores.Add(new Store { Name = "Store 2", Url = "www.Store.com" });
+				stores.Add(new Store { Name = "Store 3", Url = "www.Store.com" });
+				stores.Add(new Store { Name = "Store 4", Url = "www.Store.com" });
+				stores.Add(new Store { Name = "Store 5", Url = "www.Store.com" });
+				stores.Add(new Store { Name = "Store 6", Url = "www.Store.com" });
 
-				return viewModel;
+				return stores;
 			}
 
 			set
@@ -106,14 +106,14 @@ namespace BlackFriday.ViewModels.DesignTime
 		{
 			get
 			{
-				var viewModel = new ObservableCollection<SearchResult>();
-				viewModel.Add(new SearchResult { Name = "Search result 1" });
-				viewModel.Add(new SearchResult { Name = "Search result 2" });
-				viewModel.Add(new SearchResult { Name = "Search result 3" });
-				viewModel.Add(new SearchResult { Name = "Search result 4" });
-				viewModel.Add(new SearchResult { Name = "Search result 5" });
-				viewModel.Add(new SearchResult { Name = "Search result 6" });
-				return viewModel;
+				var searchResults = new ObservableCollection<SearchResult>();
+				searchResults.Add(new SearchResult { Name = "Search result 1" });
+				searchResults.Add(new SearchResult { Name = "Search result 2" });
+				searchResults.Add(new SearchResult { Name = "Search result 3" });
+				searchResults.Add(new SearchResult { Name = "Search result 4" });
+				searchResults.Add(new SearchResult { Name = "Search result 5" });
+				searchResults.Add(new SearchResult { Name = "Search result 6" });
+				return searchResults;
 			}
 
 			set
