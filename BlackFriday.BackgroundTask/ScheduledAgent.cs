@@ -96,7 +96,7 @@ namespace BlackFriday.BackgroundTask
                     }
                 });
             }
-            catch (Exception e)
+            catch (Exception)
             {
             }
         }
